@@ -1,0 +1,61 @@
+using Renvatix.PrintBridge.App.Hosting;
+using Renvatix.PrintBridge.App.Tray;
+
+namespace Renvatix.PrintBridge.App;
+
+/// <summary>
+/// PrintBridge ajan giriş noktası: web uçlarını başlatır ve tepsi simgesini gösterir.
+/// Kullanıcı başına tek örnek çalışır; ikinci açılış yalnız durum sayfasını açar.
+/// </summary>
+internal static class Program
+{
+    /// <summary>Otomatik başlatmanın durum sayfasını açılışta açmamasını sağlayan komut satırı anahtarı.</summary>
+    internal const string BackgroundArgument = "--arka-plan";
+
+    [System.STAThread]
+    private static void Main(string[] args)
+    {
+        // The background switch is the agent's own flag, so it is stripped before the rest reach
+        // the web host configuration.
+        string[] webHostArgs = args
+            .Where(a => !string.Equals(a, BackgroundArgument, System.StringComparison.OrdinalIgnoreCase))
+            .ToArray();
+
+        // 1) Web uygulamasını kur, henüz dinlemeye açma.
+        var (builder, listen) = AjanHost.Hazirla(webHostArgs, AppDataPaths.ForCurrentPlatform());
+
+        // On non-Windows the user name is appended so each user gets a separate lock under a
+        // global name.
+        string mutexName = System.OperatingSystem.IsWindows()
+            ? "Local\\Tapis.PrintBridge"
+            : "Global\\Tapis.PrintBridge." + System.Environment.UserName;
+        // The mutex is held for the whole of Main; disposing it at exit lets the next launch
+        // become the primary copy.
+        using var mutex = new System.Threading.Mutex(true, mutexName, out bool createdNew);
+        if (!createdNew)
+        {
+            // A second launch only opens the running copy's status page; the listen info comes
+            // from configuration, since this copy never binds.
+            TrayApplicationContext.OpenInBrowser(listen.DurumUrl);
+            return;
+        }
+
+        // The app is built and started only after the lock is won, so a second copy never tries to
+        // bind the same ports.
+        WebApplication app = builder.Build();
+        AjanHost.HatKur(app);
+        app.StartAsync().GetAwaiter().GetResult();
+
+        ApplicationConfiguration.Initialize();
+        // Autostart passes the background switch, so a login start shows no status page; a manual
+        // start does.
+        bool durumuAc = !args.Contains(BackgroundArgument, System.StringComparer.OrdinalIgnoreCase);
+        using (var tray = new TrayApplicationContext(listen, durumuAc))
+        {
+            System.Windows.Forms.Application.Run(tray);
+        }
+        // Run returns when the tray exits; the web host is then stopped before the mutex is
+        // released.
+        app.StopAsync().GetAwaiter().GetResult();
+    }
+}
