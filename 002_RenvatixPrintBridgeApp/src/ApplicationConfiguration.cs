@@ -1,3 +1,5 @@
+namespace Renvatix.PrintBridge.App;
+
 internal static class ApplicationConfiguration
 {
     public static void Initialize()

@@ -36,7 +36,12 @@ internal static class Program
         {
             // A second launch only opens the running copy's status page; the listen info comes
             // from configuration, since this copy never binds.
+#if WINDOWS
             TrayApplicationContext.OpenInBrowser(listen.DurumUrl);
+#else
+            System.Diagnostics.Process.Start(
+                new System.Diagnostics.ProcessStartInfo { FileName = listen.DurumUrl, UseShellExecute = true });
+#endif
             return;
         }
 
@@ -46,6 +51,7 @@ internal static class Program
         AjanHost.HatKur(app);
         app.StartAsync().GetAwaiter().GetResult();
 
+#if WINDOWS
         ApplicationConfiguration.Initialize();
         // Autostart passes the background switch, so a login start shows no status page; a manual
         // start does.
@@ -57,5 +63,9 @@ internal static class Program
         // Run returns when the tray exits; the web host is then stopped before the mutex is
         // released.
         app.StopAsync().GetAwaiter().GetResult();
+#else
+        // Without the tray the host runs until Ctrl+C or SIGTERM.
+        app.WaitForShutdown();
+#endif
     }
 }

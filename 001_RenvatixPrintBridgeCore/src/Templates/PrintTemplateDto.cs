@@ -27,6 +27,9 @@ public enum LayoutBlockType
 /// <summary>Baski yonu.</summary>
 public enum PrintOrientation
 {
+    /// <summary>Yön verilmemiş; dikey basılır.</summary>
+    Unset = -1,
+
     /// <summary>0 derece.</summary>
     Dikey = 0,
 
