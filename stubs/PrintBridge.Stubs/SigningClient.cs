@@ -37,7 +37,10 @@ public static class SigningClient
         var nonceYaniti = await IsteAsync(ws, new Dictionary<string, object> { ["id"] = "1", ["command"] = "nonceAl" });
         Console.WriteLine(nonceYaniti);
         if (komut == "nonceAl")
+        {
+            await ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
             return 0;
+        }
 
         var nonce = JsonDocument.Parse(nonceYaniti).RootElement
             .GetProperty("result").GetProperty("data").GetProperty("nonce").GetString()!;
