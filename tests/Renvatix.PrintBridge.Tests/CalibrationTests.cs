@@ -60,6 +60,10 @@ public sealed class CalibrationTests : IDisposable
         var fis = isler[2];
         Assert.Equal(new byte[] { 0x1B, 0x40, 0x1B, 0x74, 13 }, fis[..5]);
         Assert.True(fis.AsSpan().IndexOf(CodePagesEncodingProvider.Instance.GetEncoding(857)!.GetBytes("58 mm · ŞĞİıÜÖÇ")) > 0);
+
+        // A label too short for any ruler line still gets its footer.
+        var kisa = CalibrationCommandBuilder.CetvelEtiketi(new PrinterCalibration { GenislikMm = 58, YukseklikMm = 9 }, "etiket");
+        Assert.Equal("etiket · Kalibrasyon etiketi", Assert.Single(kisa.Elements).Text);
     }
 
     [Fact]

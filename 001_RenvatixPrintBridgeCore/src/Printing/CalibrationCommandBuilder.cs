@@ -100,8 +100,8 @@ public static class CalibrationCommandBuilder
 
         // Example: a 40 mm label gives a footer at y = 35.
         var altY = profil.YukseklikMm - KenarMm - MetinYuksekligiMm;
-        // Alt metin yalnız en alttaki elemanın altına sığıyorsa basılır.
-        if (altY >= elemanlar.Max(o => o.YMm) + MetinYuksekligiMm)
+        // Alt metin yalnız en alttaki elemanın altına sığıyorsa basılır; çizgi sığmadıysa etikete sığması yeter.
+        if (altY >= (elemanlar.Count > 0 ? elemanlar.Max(o => o.YMm) + MetinYuksekligiMm : 0m))
             elemanlar.Add(Metin(altMetin, altY, genislik));
 
         return new PrintTemplate

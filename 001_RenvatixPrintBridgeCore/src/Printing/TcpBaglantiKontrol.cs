@@ -125,13 +125,13 @@ public static class TcpBaglantiKontrol
                     {
                         // Keep trying the rest; only SocketException is caught here, so a
                         // cancellation ends the loop and goes to the outer handlers.
-                        ilkSocketHata = se;
+                        ilkSocketHata ??= se;
                     }
                 }
 
                 // Reached only when every address threw a SocketException, so ilkSocketHata is
-                // set; it holds the last failure, and its error code picks BagliDegil or
-                // Bilinmiyor below.
+                // set; it holds the first failure (IPv4 first), and its error code picks
+                // BagliDegil or Bilinmiyor below.
                 throw ilkSocketHata!;
             }
             catch (OperationCanceledException) when (!ct.IsCancellationRequested)
