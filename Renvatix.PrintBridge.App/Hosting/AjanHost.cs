@@ -106,7 +106,7 @@ public static class AjanHost
         app.Map("/ws/print", PrintWebSocketHandler.HandleAsync);
         app.MapGet("/api/Health/Check", () => AgentResponse<AjanDurumDTO>.Success(new AjanDurumDTO
         {
-            Protokol = 2,
+            Protokol = AjanProtokolu.Surum,
             UrunSurumu = AjanSurumu.Deger,
         }));
         app.MapGet("/saglik", SaglikSayfasi.YazAsync);

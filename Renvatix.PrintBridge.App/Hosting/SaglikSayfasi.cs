@@ -1,6 +1,7 @@
 using System.Net;
 using System.Text;
 using Microsoft.AspNetCore.Http;
+using Renvatix.PrintBridge.Core.Contracts;
 using Renvatix.PrintBridge.Core.Security;
 
 namespace Renvatix.PrintBridge.App.Hosting;
@@ -32,7 +33,7 @@ public static class SaglikSayfasi
         var html = new StringBuilder(
             "<!doctype html><html lang=\"tr\"><meta charset=\"utf-8\"><title>PrintAgent durum</title><h1>PrintAgent</h1><dl>");
         Satir(html, "Sürüm", AjanSurumu.Deger);
-        Satir(html, "Protokol", "2");
+        Satir(html, "Protokol", $"{AjanProtokolu.Surum}");
         Satir(html, "Portlar", portlar);
         Satir(html, "İmza sertifikası (SHA-256)", imzaSatiri);
         Satir(html, "İzinli siteler", string.Join(", ", izinler.Tumu));

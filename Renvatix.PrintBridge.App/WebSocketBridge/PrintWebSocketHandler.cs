@@ -3,6 +3,7 @@ using System.Text;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using Renvatix.PrintBridge.Core.Contracts;
+using Renvatix.PrintBridge.Core.Errors;
 using Renvatix.PrintBridge.Core.Printing;
 using Renvatix.PrintBridge.Core.Security;
 
@@ -90,7 +91,7 @@ public static class PrintWebSocketHandler
             if (
                 !root.TryGetProperty("v", out JsonElement versiyon)
                 || !versiyon.TryGetInt32(out int surum)
-                || surum != 2
+                || surum != AjanProtokolu.Surum
             )
             {
                 return Wrap(id, AgentResponse<object>.Validation("Emir sürümü desteklenmiyor."));
@@ -147,7 +148,7 @@ public static class PrintWebSocketHandler
                 id,
                 ex is JsonException or InvalidOperationException
                     ? AgentResponse<object>.Validation("Geçersiz JSON mesajı.")
-                    : AgentResponse<object>.Fail(500, "Emir işlenemedi.", 12001)
+                    : AgentResponse<object>.Fail(500, "Emir işlenemedi.", PrintBridgeErrorCodes.TransportFailure)
             );
         }
     }
@@ -192,14 +193,14 @@ public static class PrintWebSocketHandler
         // Null means this connection already has as many pending nonces as allowed, answered with
         // 429.
         return nonce is null
-            ? AgentResponse<NonceDTO>.Fail(429, "Bekleyen emir sınırı doldu, biraz sonra tekrar deneyin.", 12008)
+            ? AgentResponse<NonceDTO>.Fail(429, "Bekleyen emir sınırı doldu, biraz sonra tekrar deneyin.", PrintBridgeErrorCodes.NonceSiniri)
             : AgentResponse<NonceDTO>.Success(
-                new NonceDTO { Nonce = nonce, GecerlilikSn = 60 }
+                new NonceDTO { Nonce = nonce, GecerlilikSn = AjanNonceDeposu.GecerlilikSn }
             );
     }
 
     private static AgentResponse<object> NonceGecersiz() =>
-        AgentResponse<object>.Fail(409, "Sayfayı yenileyip tekrar deneyin.", 12007);
+        AgentResponse<object>.Fail(409, "Sayfayı yenileyip tekrar deneyin.", PrintBridgeErrorCodes.NonceGecersiz);
 
     /// <summary>
     /// Missing fields and non-string values both read as empty, so later checks see one case.

@@ -2,6 +2,7 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using Renvatix.PrintBridge.Core.Contracts;
+using Renvatix.PrintBridge.Core.Errors;
 using Renvatix.PrintBridge.Core.Profiles;
 using Renvatix.PrintBridge.Core.Templates;
 
@@ -76,7 +77,7 @@ public sealed class PrintService : IPrintService
         // The target is resolved only after validation and calibration, so a bad request never
         // opens a transport.
         if (!TryResolveTransport(request.YaziciAdi, out var transport, out var hedef, out var hataCoz))
-            return AgentResponse<PrintResultDTO>.Fail(400, hataCoz, 12000);
+            return AgentResponse<PrintResultDTO>.Fail(400, hataCoz, PrintBridgeErrorCodes.PrinterNotFound);
         var isId = Guid.NewGuid().ToString("N");
 
         try
@@ -94,7 +95,7 @@ public sealed class PrintService : IPrintService
                 catch (Exception ex)
                 {
                     _logger.LogError(ex, "Belge render edilemedi (kuyruk {Index}/{Total}).", basilan + 1, request.Belgeler.Count);
-                    return AgentResponse<PrintResultDTO>.Fail(500, "Belge render edilemedi.", 12001);
+                    return AgentResponse<PrintResultDTO>.Fail(500, "Belge render edilemedi.", PrintBridgeErrorCodes.TransportFailure);
                 }
                 // Missing values are only logged and do not stop printing.
                 var degersiz = TemplateDocumentRenderer.DegersizYollar(belge, sablon!);
@@ -118,7 +119,7 @@ public sealed class PrintService : IPrintService
         catch (Exception ex)
         {
             _logger.LogError(ex, "Kuyruk basımı başarısız: {Hedef} {IsId}", hedef, isId);
-            return AgentResponse<PrintResultDTO>.Fail(500, "Yazıcıya gönderilemedi: " + hedef, 12001);
+            return AgentResponse<PrintResultDTO>.Fail(500, "Yazıcıya gönderilemedi: " + hedef, PrintBridgeErrorCodes.TransportFailure);
         }
     }
 
@@ -128,7 +129,7 @@ public sealed class PrintService : IPrintService
     {
         // The bytes go out once, with no copy count and no template, exactly as given.
         if (!TryResolveTransport(yaziciAdi, out var transport, out var hedef, out var hata))
-            return AgentResponse<PrintResultDTO>.Fail(400, hata, 12000);
+            return AgentResponse<PrintResultDTO>.Fail(400, hata, PrintBridgeErrorCodes.PrinterNotFound);
         var isId = Guid.NewGuid().ToString("N");
         try
         {
@@ -147,7 +148,7 @@ public sealed class PrintService : IPrintService
         catch (Exception ex)
         {
             _logger.LogError(ex, "Basım başarısız: {Hedef} {IsId}", hedef, isId);
-            return AgentResponse<PrintResultDTO>.Fail(500, "Yazıcıya gönderilemedi: " + hedef, 12001);
+            return AgentResponse<PrintResultDTO>.Fail(500, "Yazıcıya gönderilemedi: " + hedef, PrintBridgeErrorCodes.TransportFailure);
         }
     }
 
@@ -183,7 +184,7 @@ public sealed class PrintService : IPrintService
         catch (Exception ex)
         {
             _logger.LogError(ex, "Yazıcı listesi alınamadı.");
-            return AgentResponse<List<PrinterInfoDTO>>.Fail(500, "Yazıcı listesi alınamadı.", 12001);
+            return AgentResponse<List<PrinterInfoDTO>>.Fail(500, "Yazıcı listesi alınamadı.", PrintBridgeErrorCodes.TransportFailure);
         }
     }
 
@@ -240,7 +241,7 @@ public sealed class PrintService : IPrintService
             var tcpGorevleri = tcpHedefleri
                 .Select(async p =>
                 {
-                    var d = await TcpBaglantiKontrol.KontrolEtAsync(p.Hedef, p.Port, _tcpBaglan, 1000, iptal.Token);
+                    var d = await TcpBaglantiKontrol.KontrolEtAsync(p.Hedef, p.Port, _tcpBaglan, TcpBaglantiKontrol.ZamanAsimiMs, iptal.Token);
                     return (p.Kod, Durum: d);
                 })
                 .ToList();

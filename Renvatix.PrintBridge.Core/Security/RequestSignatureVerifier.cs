@@ -5,6 +5,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Renvatix.PrintBridge.Core.Contracts;
+using Renvatix.PrintBridge.Core.Errors;
 
 namespace Renvatix.PrintBridge.Core.Security;
 
@@ -36,20 +37,20 @@ public sealed class RequestSignatureVerifier : IRequestSignatureVerifier, IDispo
     public AgentResponse<object>? ValidateV2(PrintEmriDTO emir)
     {
         if (!IsConfigured)
-            return AgentResponse<object>.Fail(503, "Bu PrintAgent derlemesinde imza sertifikası yok.", 12006);
+            return AgentResponse<object>.Fail(503, "Bu PrintAgent derlemesinde imza sertifikası yok.", PrintBridgeErrorCodes.SignatureNotConfigured);
         if (string.IsNullOrEmpty(emir.Signature))
-            return AgentResponse<object>.Fail(401, "İmza eksik.", 12005);
+            return AgentResponse<object>.Fail(401, "İmza eksik.", PrintBridgeErrorCodes.InvalidSignature);
 
         byte[] imza;
         try { imza = Convert.FromBase64String(emir.Signature); }
-        catch (FormatException) { return AgentResponse<object>.Fail(401, "İmza base64 değil.", 12005); }
+        catch (FormatException) { return AgentResponse<object>.Fail(401, "İmza base64 değil.", PrintBridgeErrorCodes.InvalidSignature); }
 
         // The signed text must match the signer byte for byte: the "v2" tag, then nonce, command
         // and payload joined with "\n", in that order.
         var metin = Encoding.UTF8.GetBytes(BuildCanonical(emir.Nonce, emir.Command, emir.PayloadJson));
         // The request is accepted if any embedded key verifies the signature.
         var dogrulandi = _anahtarlar.Any(a => a.VerifyData(metin, imza, HashAlgorithmName.SHA512, RSASignaturePadding.Pkcs1));
-        return dogrulandi ? null : AgentResponse<object>.Fail(401, "İmza doğrulanamadı.", 12005);
+        return dogrulandi ? null : AgentResponse<object>.Fail(401, "İmza doğrulanamadı.", PrintBridgeErrorCodes.InvalidSignature);
     }
 
     public static string BuildCanonical(string nonce, string command, string payloadJson)

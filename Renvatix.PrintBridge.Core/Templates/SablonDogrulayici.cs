@@ -55,7 +55,7 @@ public static class SablonDogrulayici
         // The deserializer binds undefined integer enum values, so each enum is checked
         // explicitly.
         if (!Enum.IsDefined(s.Tip) || !Enum.IsDefined(s.Yon)) return "Şablon tipi veya yönü geçersiz.";
-        if (s.GenislikMm is < 1 or > 300 || s.YukseklikMm is < 0 or > 300) return "Şablon ölçüsü sınır dışında.";
+        if (s.GenislikMm is < 1 or > EnCokSayfaMm || s.YukseklikMm is < 0 or > EnCokSayfaMm) return "Şablon ölçüsü sınır dışında.";
         if (s.Elements.Count == 0 && s.Blocks.Count == 0) return "Şablonda öğe yok.";
 
         var ogeler = Duzlestir(s.Elements).ToList();
