@@ -12,13 +12,13 @@ internal static class Program
     /// <summary>Otomatik başlatmanın durum sayfasını açılışta açmamasını sağlayan komut satırı anahtarı.</summary>
     internal const string BackgroundArgument = "--arka-plan";
 
-    [System.STAThread]
+    [STAThread]
     private static void Main(string[] args)
     {
         // The background switch is the agent's own flag, so it is stripped before the rest reach
         // the web host configuration.
         string[] webHostArgs = args
-            .Where(a => !string.Equals(a, BackgroundArgument, System.StringComparison.OrdinalIgnoreCase))
+            .Where(a => !string.Equals(a, BackgroundArgument, StringComparison.OrdinalIgnoreCase))
             .ToArray();
 
         // 1) Web uygulamasını kur, henüz dinlemeye açma.
@@ -26,12 +26,12 @@ internal static class Program
 
         // On non-Windows the user name is appended so each user gets a separate lock under a
         // global name.
-        string mutexName = System.OperatingSystem.IsWindows()
+        string mutexName = OperatingSystem.IsWindows()
             ? "Local\\Tapis.PrintBridge"
-            : "Global\\Tapis.PrintBridge." + System.Environment.UserName;
+            : "Global\\Tapis.PrintBridge." + Environment.UserName;
         // The mutex is held for the whole of Main; disposing it at exit lets the next launch
         // become the primary copy.
-        using var mutex = new System.Threading.Mutex(true, mutexName, out bool createdNew);
+        using var mutex = new Mutex(true, mutexName, out bool createdNew);
         if (!createdNew)
         {
             // A second launch only opens the running copy's status page; the listen info comes
@@ -55,7 +55,7 @@ internal static class Program
         ApplicationConfiguration.Initialize();
         // Autostart passes the background switch, so a login start shows no status page; a manual
         // start does.
-        bool durumuAc = !args.Contains(BackgroundArgument, System.StringComparer.OrdinalIgnoreCase);
+        bool durumuAc = !args.Contains(BackgroundArgument, StringComparer.OrdinalIgnoreCase);
         using (var tray = new TrayApplicationContext(listen, durumuAc))
         {
             System.Windows.Forms.Application.Run(tray);

@@ -15,8 +15,8 @@ public static class HttpsCertificate
 
     /// <summary>Sertifika bulunamadıysa <c>null</c> döner.</summary>
     /// <remarks>Depoda birden fazla geçerli sertifika varsa süresi en geç dolan seçilir.</remarks>
-    public static System.Security.Cryptography.X509Certificates.X509Certificate2? Resolve(
-        HttpsOptions https, Microsoft.Extensions.Logging.ILogger logger)
+    public static X509Certificate2? Resolve(
+        HttpsOptions https, ILogger logger)
     {
         // A PFX path that is set but missing only logs a warning and falls back to the store
         // lookup.

@@ -15,7 +15,7 @@ public sealed class KullaniciAyarlari
     private bool? Pna { get; init; }
 
     /// <summary>Dosya yoksa ya da okunamazsa boş ayar döner.</summary>
-    public static KullaniciAyarlari Oku(string dosya, Microsoft.Extensions.Logging.ILogger log)
+    public static KullaniciAyarlari Oku(string dosya, ILogger log)
     {
         // A missing file gives empty settings, so Uygula then clears the user site list.
         if (!File.Exists(dosya))

@@ -28,7 +28,7 @@ public static class AutoStartManager
             ?? Registry.CurrentUser.CreateSubKey(RunKey);
         // The path is quoted so spaces in it survive, and the background switch keeps login starts
         // quiet.
-        key.SetValue(ValueName, $"\"{exe}\" {(global::Renvatix.PrintBridge.App.Program.BackgroundArgument)}");
+        key.SetValue(ValueName, $"\"{exe}\" {Program.BackgroundArgument}");
     }
 
     public static void Disable()

@@ -138,7 +138,7 @@ public static class PrintWebSocketHandler
             object result = await CalistirAsync(servisler, emir, ct);
             return Wrap(id, result);
         }
-        catch (Exception ex) when (ex is not System.OperationCanceledException)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             // Only the exception type is logged, keeping payload contents out of the log.
             servisler.GetRequiredService<ILoggerFactory>()
@@ -218,7 +218,7 @@ public static class PrintWebSocketHandler
     {
         byte[] buffer = new byte[8192];
         using var ms = new MemoryStream();
-        System.Net.WebSockets.WebSocketReceiveResult result;
+        WebSocketReceiveResult result;
         do
         {
             result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), ct);

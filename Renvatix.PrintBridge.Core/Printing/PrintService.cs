@@ -261,7 +261,7 @@ public sealed class PrintService : IPrintService
             foreach (var (ad, durum) in await Task.WhenAll(tcpGorevleri))
                 sonuc[ad] = durum;
 
-            return (IReadOnlyDictionary<string, BaglantiDurumu>)sonuc;
+            return sonuc;
         });
 
         try
