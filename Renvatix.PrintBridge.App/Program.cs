@@ -21,7 +21,7 @@ internal static class Program
             .Where(a => !string.Equals(a, BackgroundArgument, StringComparison.OrdinalIgnoreCase))
             .ToArray();
 
-        // 1) Web uygulamasını kur, henüz dinlemeye açma.
+        // Web uygulamasını kur, henüz dinlemeye açma.
         var (builder, listen) = AjanHost.Hazirla(webHostArgs, AppDataPaths.ForCurrentPlatform());
 
         // On non-Windows the user name is appended so each user gets a separate lock under a

@@ -32,7 +32,7 @@ public static class TcpBaglantiKontrol
         await client.ConnectAsync(host, port, ct);
     }
 
-    /// <summary>(C-1) Loopback ve Any (0.0.0.0 / ::) hedefleri – bunlara asla "Bagli" denmez.</summary>
+    /// <summary>Loopback ve Any (0.0.0.0 / ::) hedefleri – bunlara asla "Bagli" denmez.</summary>
     private static bool HedefDegil(IPAddress adres)
     {
         var a = adres.IsIPv4MappedToIPv6 ? adres.MapToIPv4() : adres;
@@ -47,7 +47,7 @@ public static class TcpBaglantiKontrol
     ///
     /// - TÜM cözümlenen adresler denenir (prefer-IPv4); ilk başarılı bağlantı Bagli.
     /// - ct (cagiran) vs sinir (zamanAsimiMs): cagiran iptal → Bilinmiyor; sinir asimi → BagliDegil.
-    /// - Loopback veya IPAddress.Any (0.0.0.0 / ::) HEDEF → Bilinmiyor (C-1).
+    /// - Loopback veya IPAddress.Any (0.0.0.0 / ::) HEDEF → Bilinmiyor.
     /// - localhost / .localhost asla DNS/Bagli'ye gitmez → Bilinmiyor.
     /// </summary>
     public static async Task<BaglantiDurumu> KontrolEtAsync(
@@ -104,10 +104,10 @@ public static class TcpBaglantiKontrol
                 // when other addresses would be reachable.
                 if (adresler.Length == 0 || adresler.Any(HedefDegil))
                 {
-                    return BaglantiDurumu.Bilinmiyor; // (C-1) cozum belirsiz veya hedef degil
+                    return BaglantiDurumu.Bilinmiyor; // cozum belirsiz veya hedef degil
                 }
 
-                // (C-2) Cok-adres: prefer-IPv4 sirasi; ilk basarili baglanti Bagli.
+                // Cok-adres: prefer-IPv4 sirasi; ilk basarili baglanti Bagli.
                 SocketException? ilkSocketHata = null;
 
                 // False sorts before true, so IPv4 addresses are tried first; OrderBy is stable,
