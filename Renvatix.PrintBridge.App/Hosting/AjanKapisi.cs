@@ -94,10 +94,10 @@ public sealed class AjanKapisi
     private static HashSet<string> IzinliHostlar(BridgeListenInfo dinleme)
     {
         var portlar = dinleme.HttpsPort is { } https ? new[] { dinleme.HttpPort, https } : [dinleme.HttpPort];
-        var cozumlenen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var hostlar = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var ad in new[] { "127.0.0.1", "localhost", "[::1]" })
             foreach (var port in portlar)
-                cozumlenen.Add($"{ad}:{port}");
-        return cozumlenen;
+                hostlar.Add($"{ad}:{port}");
+        return hostlar;
     }
 }

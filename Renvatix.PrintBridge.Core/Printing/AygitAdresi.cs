@@ -52,11 +52,11 @@ public static class AygitAdresi
         if (!adres.StartsWith("usb://", StringComparison.OrdinalIgnoreCase)) return null;
 
         var govde = adres["usb://".Length..];
-        var serit = string.Empty;
+        var sorgu = string.Empty;
         var soru = govde.IndexOf('?');
         if (soru >= 0)
         {
-            serit = govde[(soru + 1)..];
+            sorgu = govde[(soru + 1)..];
             govde = govde[..soru];
         }
 
@@ -72,7 +72,7 @@ public static class AygitAdresi
         string? seri = null;
         // The last "serial" parameter wins. Parameters without "=" or with another name are
         // ignored.
-        foreach (var parca in serit.Split('&', StringSplitOptions.RemoveEmptyEntries))
+        foreach (var parca in sorgu.Split('&', StringSplitOptions.RemoveEmptyEntries))
         {
             var eq = parca.IndexOf('=');
             if (eq > 0 && string.Equals(parca[..eq], "serial", StringComparison.OrdinalIgnoreCase))

@@ -50,9 +50,9 @@ public sealed class CalibrationService : ICalibrationService
     {
         AgentResponse<PrintResultDTO>? sonuc = null;
         // Jobs go out in order; the first failure stops the rest and is the answer.
-        foreach (var is1 in CalibrationCommandBuilder.YaziTipiIsleri())
+        foreach (var yaziTipiIsi in CalibrationCommandBuilder.YaziTipiIsleri())
         {
-            sonuc = await _printService.UretilenBaytlariGonderAsync(istek.YaziciAdi ?? string.Empty, is1, ct);
+            sonuc = await _printService.UretilenBaytlariGonderAsync(istek.YaziciAdi ?? string.Empty, yaziTipiIsi, ct);
             if (!sonuc.Succeeded)
                 return sonuc;
         }

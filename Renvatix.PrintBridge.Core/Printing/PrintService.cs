@@ -68,9 +68,9 @@ public sealed class PrintService : IPrintService
         // it. The range check runs first, so an out-of-range profile never touches the template.
         if (request.Profil != null && PrinterCalibration.Uygulanir(sablon!, request.Dil))
         {
-            var hataArala = request.Profil.AralikHatasi(request.Dil);
-            if (hataArala != null)
-                return AgentResponse<PrintResultDTO>.Validation(hataArala);
+            var hataAralik = request.Profil.AralikHatasi(request.Dil);
+            if (hataAralik != null)
+                return AgentResponse<PrintResultDTO>.Validation(hataAralik);
             request.Profil.SablonaUygula(sablon!, request.Dil);
         }
 
@@ -226,7 +226,7 @@ public sealed class PrintService : IPrintService
 
         // The same limit cancels both the operating system query and the TCP probes.
         using var iptal = new CancellationTokenSource(sinir);
-        var is1 = Task.Run(async () =>
+        var denetim = Task.Run(async () =>
         {
             var sonuc = new Dictionary<string, BaglantiDurumu>(StringComparer.OrdinalIgnoreCase);
 
@@ -268,9 +268,9 @@ public sealed class PrintService : IPrintService
         {
             // The outer delay limits the wait even when a probe ignores the token. On timeout an
             // empty map is returned, and every printer gets the default state.
-            var gelen = await Task.WhenAny(is1, Task.Delay(sinir));
-            if (gelen == is1)
-                return await is1;
+            var gelen = await Task.WhenAny(denetim, Task.Delay(sinir));
+            if (gelen == denetim)
+                return await denetim;
         }
         catch (Exception ex)
         {
@@ -280,7 +280,7 @@ public sealed class PrintService : IPrintService
 
         await iptal.CancelAsync();
         // Observes a later fault of the abandoned task so it is not left unobserved.
-        _ = is1.ContinueWith(unobserved => unobserved.Exception, TaskContinuationOptions.OnlyOnFaulted);
+        _ = denetim.ContinueWith(unobserved => unobserved.Exception, TaskContinuationOptions.OnlyOnFaulted);
         return bos;
     }
 
